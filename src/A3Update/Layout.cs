@@ -105,7 +105,7 @@ namespace A3Update
         // Replacement files, optional.  A "tier" line is shaped like a "file"
         // line with the tier tag in front; only paths that are also in
         // `files` are replaced.
-        public List<(string, ManifestFile)> TierFiles = new List<(string, ManifestFile)>();
+        public List<(string tier, ManifestFile file)> TierFiles = new List<(string tier, ManifestFile file)>();
 
         // The `files` an update to that tier downloads: the tier's
         // replacement for every path it names, the release's file for
