@@ -285,7 +285,7 @@ namespace A3Launcher
             _recommended = Quality.Recommend(hw);
             // Under Wine the probe reads whatever adapter Wine reports, so the
             // texture recommendation stays at standard there.
-            _recTextures = ClientLayout.UnderWine()
+            _recTextures = ClientLayout.Wine
                 ? "standard"
                 : Manifest.RecommendTier(hw.Card, hw.Integrated, hw.VideoMemory, hw.SystemMemory);
 

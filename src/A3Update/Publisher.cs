@@ -77,7 +77,7 @@ public static class Publisher
     /// <summary>
     /// Tries every start offset and compares the ASCII bytes one by one.
     /// </summary>
-    private static bool Has(byte[] b, string ascii)
+    internal static bool Has(byte[] b, string ascii)
     {
         var n = Encoding.ASCII.GetBytes(ascii);
         for (int i = 0; i + n.Length <= b.Length; i++)
