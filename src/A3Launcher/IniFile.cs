@@ -43,7 +43,7 @@ namespace A3Launcher
         }
 
         /// <summary>Sets several keys in one go. One read, one write, only when something really changed.</summary>
-        public static void Set(string path, IEnumerable<(string section, string key, string value)> sets)
+        public static void Set(string path, params (string section, string key, string value)[] sets)
         {
             byte[] old = File.Exists(path) ? File.ReadAllBytes(path) : new byte[0];
             byte[] result = Ini.Set(old, sets);

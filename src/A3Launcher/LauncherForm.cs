@@ -775,15 +775,15 @@ namespace A3Launcher
             { dlg.ShowDialog(this); choice = dlg.Choice; }
             if (choice == CrashForm.Answer.Never)
             { IniFile.Set(UserIni, ("Launcher", "CrashReports", "0")); Log("crash reports: never asked again"); return; }
-            // Any answer other than SendAndFix sends nothing; only Never turns the offer off for
+            // Any answer other than Send sends nothing; only Never turns the offer off for
             // good.
-            if (choice != CrashForm.Answer.SendAndFix) { Log($"crash reports: {pending.Count} not sent (not now)"); return; }
+            if (choice != CrashForm.Answer.Send) { Log($"crash reports: {pending.Count} not sent (not now)"); return; }
             int sent = 0;
             // A cancellation from this run's token is rethrown; any other error stops sending the
             // rest.
             foreach (var f in pending) try
                 {
-                    string text = CrashReports.Clean(File.ReadAllBytes(f.FullName));
+                    byte[] text = CrashReports.Clean(File.ReadAllBytes(f.FullName));
                     if (await CrashReports.Send(CrashHttp, _cfg.Server, key, text, "1.8.2", _manifest?.Version ?? "", _cts.Token)) sent++;
                 }
                 catch (OperationCanceledException) when (_cts.IsCancellationRequested) { throw; }
