@@ -30,12 +30,15 @@ namespace A3Launcher
             string ini = Path.Combine(dir, "launcher.ini");
             if (!File.Exists(ini)) { c.Problem = "there is no launcher.ini beside the launcher."; return c; }
             string Get(string key) => IniFile.Get(ini, "Launcher", key, "");
-            if (Get("Title").Length > 0) c.Title = Get("Title");
+            c.Title = IniFile.Get(ini, "Launcher", "Title", c.Title);
             c.Source = Get("Source");
             c.Server = Get("Server");
             c.PublicKey = Get("PublicKey");
             for (int n = 1; n <= 9; n++)
-                if (Link(Get("Link" + n)).Item2 != null) c.Links.Add(Link(Get("Link" + n)));
+            {
+                var link = Link(Get("Link" + n));
+                if (link.Item2 != null) c.Links.Add(link);
+            }
             c.LinkRight = Link(Get("LinkRight"));
             if (c.Source.Length == 0) c.Problem = "launcher.ini names no Source to update from.";
             else if (!IsPublicKey(c.PublicKey)) c.Problem = "launcher.ini has no valid PublicKey.";
