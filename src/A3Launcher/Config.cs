@@ -30,7 +30,7 @@ namespace A3Launcher
             string ini = Path.Combine(dir, "launcher.ini");
             if (!File.Exists(ini)) { c.Problem = "there is no launcher.ini beside the launcher."; return c; }
             string Get(string key) => IniFile.Get(ini, "Launcher", key, "");
-            c.Title = IniFile.Get(ini, "Launcher", "Title", c.Title);
+            if (Get("Title") is string title && title.Length > 0) c.Title = title;
             c.Source = Get("Source");
             c.Server = Get("Server");
             c.PublicKey = Get("PublicKey");
