@@ -1,7 +1,7 @@
 /*
- * Where the launcher's own files sit in a client folder (bin/user.ini, bin/dxvk.conf, the log and
- * the record of the last finished release), what the game's D3D8.dll is, and whether the launcher
- * runs under Wine, where the game is started with our DLL overrides.
+ * Where the launcher's own files sit in a client folder (bin/user.ini, bin/dxvk.conf and the log),
+ * what the game's D3D8.dll is, and whether the launcher runs under Wine, where the game is started
+ * with our DLL overrides.
  */
 using System;
 using System.Collections.Generic;

@@ -58,7 +58,7 @@ namespace A3Update
         public async Task<Stream> Open(string path, CancellationToken ct)
         {
             HttpResponseMessage resp = await Get(_site + path, _key, ct).ConfigureAwait(false);
-            if (resp.StatusCode == HttpStatusCode.Unauthorized || resp.StatusCode == HttpStatusCode.Forbidden)
+            if (Refused(resp))
             {
                 resp.Dispose();
                 throw new AccessDeniedException("the update server refused the access key for " + path);
@@ -77,12 +77,14 @@ namespace A3Update
         {
             using (HttpResponseMessage resp = await Get(server.TrimEnd('/') + "/key", key, ct).ConfigureAwait(false))
             {
-                if (resp.StatusCode == HttpStatusCode.Unauthorized || resp.StatusCode == HttpStatusCode.Forbidden)
-                    return false;
+                if (Refused(resp)) return false;
                 resp.EnsureSuccessStatusCode();
                 return true;
             }
         }
+
+        private static bool Refused(HttpResponseMessage resp) =>
+            resp.StatusCode == HttpStatusCode.Unauthorized || resp.StatusCode == HttpStatusCode.Forbidden;
 
         private static Task<HttpResponseMessage> Get(string url, string key, CancellationToken ct)
         {
