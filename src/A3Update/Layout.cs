@@ -287,9 +287,8 @@ namespace A3Update
 
         public static (string, string) NewKeys()
         {
-            using (RSA rsa = RSA.Create())
+            using (RSA rsa = new RSACryptoServiceProvider(3072))
             {
-                rsa.KeySize = 3072;
                 RSAParameters p = rsa.ExportParameters(true);
                 // The returned tuple is (public key text, private key text), both written from the
                 // same exported parameters.
@@ -323,7 +322,7 @@ namespace A3Update
             }
         }
 
-        private static RSAParameters Read(string text)
+        internal static RSAParameters Read(string text)
         {
             string[] parts = text.Trim().Split(' ');
             if (parts.Length != 3 || parts[0] != "A3KEY") throw new InvalidDataException("not an A3 key");

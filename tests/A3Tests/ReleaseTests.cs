@@ -141,6 +141,7 @@ namespace A3Tests
             Assert.False(Signing.Verify(data, sig, "A3KEY public x"));
             Assert.Throws<InvalidDataException>(() => Signing.Sign(data, Site.Keys.Public.Replace("public", "private")));
             Assert.DoesNotContain("\n", Site.Keys.Private);
+            Assert.Equal(384, Signing.Read(Site.Keys.Public).Modulus.Length);
         }
 
         [Fact]
