@@ -96,7 +96,7 @@ namespace A3Launcher
             Controls.Add(show);
 
             // Fires only for presses on the form's own surface, not on its buttons or link.
-            MouseDown += (o, e) => { if (e.Button == MouseButtons.Left) { ReleaseCapture(); SendMessage(Handle, 0xA1, (IntPtr)2, IntPtr.Zero); } };
+            MouseDown += (o, e) => { if (e.Button == MouseButtons.Left) { try { ReleaseCapture(); SendMessage(Handle, 0xA1, (IntPtr)2, IntPtr.Zero); } catch { } } };
         }
 
         private Button Btn(string t, float x)

@@ -460,7 +460,7 @@ namespace A3Launcher
                 // 0x00A1 is WM_NCLBUTTONDOWN and 2 is HTCAPTION, so Windows treats the press as a
                 // drag on a title bar. Releasing the capture first lets that message take over the
                 // mouse.
-                if (e.Button == MouseButtons.Left) { ReleaseCapture(); SendMessage(Handle, 0x00A1, (IntPtr)2, IntPtr.Zero); }
+                if (e.Button == MouseButtons.Left) { try { ReleaseCapture(); SendMessage(Handle, 0x00A1, (IntPtr)2, IntPtr.Zero); } catch { } }
             };
             // Applies the greying and the note for the stored renderer before the form is shown.
             ShowRenderer();
