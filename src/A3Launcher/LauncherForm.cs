@@ -35,7 +35,7 @@ namespace A3Launcher
         /// </summary>
         private readonly string _dir = AppDomain.CurrentDomain.BaseDirectory;
         private readonly Config _cfg;
-        private readonly GameSettings _game;
+        private GameSettings _game;
         /// <summary>
         /// Copy of _bgArt already scaled to the client size by Rescale, so OnPaint only blits it
         /// instead of rescaling the art on every frame.
@@ -539,7 +539,9 @@ namespace A3Launcher
 
         private void OpenSettings()
         {
-            // OK repaints so the footer shows the new screen mode.
+            // OK repaints so the footer shows the new screen mode. The files are read again, as an
+            // install or the game may have written them since the window opened.
+            _game = new GameSettings(_dir);
             using (var f = new SettingsForm(_game, _k, _dir))
                 if (f.ShowDialog(this) == DialogResult.OK) Invalidate();
             // A repair request runs a full check; both flags are cleared first so neither fires
