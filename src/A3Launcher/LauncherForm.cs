@@ -537,13 +537,16 @@ namespace A3Launcher
             try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); } catch { }
         }
 
-        private void OpenSettings()
+        private async void OpenSettings()
         {
             // OK repaints so the footer shows the new screen mode. The files are read again, as an
             // install or the game may have written them since the window opened.
             _game = new GameSettings(_dir);
             using (var f = new SettingsForm(_game, _k, _dir))
                 if (f.ShowDialog(this) == DialogResult.OK) Invalidate();
+            // A run still going (settings opened at start-up) is waited for, as Run would refuse
+            // the repair or texture run below while busy.
+            while (_busy) await Task.Delay(200);
             // A repair request runs a full check; both flags are cleared first so neither fires
             // again on the next settings visit.
             if (SettingsForm.RepairAsked) { SettingsForm.RepairAsked = false; SettingsForm.TexturesChanged = false; Run(true); return; }
@@ -815,9 +818,10 @@ namespace A3Launcher
                 }
                 Status("Checking your access key...");
                 bool ok;
-                // Any error while checking counts as no connection: the run stops and is marked
-                // offline, and the key is not cleared.
+                // Cancel ends the run as cancelled. Any other error while checking counts as no
+                // connection: the run stops and is marked offline, and the key is not cleared.
                 try { ok = await HttpSource.CheckKey(_cfg.Server, key, _cts.Token); }
+                catch (OperationCanceledException) when (_cts.IsCancellationRequested) { throw; }
                 catch (Exception) { Status("Cannot reach the download server - check your internet connection.", true); _offline = true; return null; }
                 if (ok) { IniFile.Set(UserIni, ("Launcher", "AccessKey", key)); return key; }
                 Log("access key refused");
