@@ -114,9 +114,7 @@ namespace A3Launcher
             {
                 string t = box.Text.Trim();
                 if (t.Length == 0) { _refused.Text = "Choose a folder first."; return; }
-                // The release kit's own folders: their parent holds make-release.bat and release.ini.
-                string parent = Path.GetDirectoryName(Path.GetFullPath(t).TrimEnd('\\', '/'));
-                if (parent != null && File.Exists(Path.Combine(parent, "make-release.bat")) && File.Exists(Path.Combine(parent, "release.ini")))
+                if (LauncherForm.IsReleaseKit(Path.GetFullPath(t)))
                 { _refused.Text = "That folder belongs to the release kit - choose another one."; return; }
                 Target = t;
                 DialogResult = DialogResult.OK;

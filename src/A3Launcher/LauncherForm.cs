@@ -593,7 +593,7 @@ namespace A3Launcher
             }
             // This and the config check come before _busy is set, so neither needs the finally
             // block.
-            if (IsReleaseKit())
+            if (IsReleaseKit(_dir))
             {
                 Status("This is the release kit's copy of the launcher - it does not install the game here.", true);
                 MessageBox.Show(this, "This A3Launcher.exe is the one in the Release kit (it ships with every release).\n\n" +
@@ -831,10 +831,10 @@ namespace A3Launcher
             return null;
         }
 
-        private bool IsReleaseKit()
+        internal static bool IsReleaseKit(string dir)
         {
             // The folder is treated as the release kit only when its parent holds both files.
-            var parent = Path.GetDirectoryName(_dir.TrimEnd('\\', '/'));
+            var parent = Path.GetDirectoryName(dir.TrimEnd('\\', '/'));
             return parent != null && File.Exists(Path.Combine(parent, "make-release.bat")) &&
                    File.Exists(Path.Combine(parent, "release.ini"));
         }
