@@ -222,7 +222,7 @@ namespace A3Launcher
         /// and right, drawn first so the real text sits on top. Text never wraps and is cut with an
         /// ellipsis.
         /// </summary>
-        private void Text_(Graphics g, string s, Font f, Color c, RectangleF r, StringAlignment h = StringAlignment.Near, StringAlignment v = StringAlignment.Center, bool shadow = true)
+        private void DrawText(Graphics g, string s, Font f, Color c, RectangleF r, StringAlignment h = StringAlignment.Near, StringAlignment v = StringAlignment.Center, bool shadow = true)
         {
             using (var sf = new StringFormat { Alignment = h, LineAlignment = v, Trimming = StringTrimming.EllipsisCharacter,
                                                FormatFlags = StringFormatFlags.NoWrap })
@@ -283,7 +283,7 @@ namespace A3Launcher
                 // just left of the minimise box at 938.
                 float w = Measure(g, "Settings", f) + 8;
                 var r = new RectangleF(930 - w, 3, w, 22);
-                Text_(g, "Settings", f, Over(r) ? Color.White : Art.Ink, r, StringAlignment.Center, StringAlignment.Center);
+                DrawText(g, "Settings", f, Over(r) ? Color.White : Art.Ink, r, StringAlignment.Center, StringAlignment.Center);
                 Add(r, OpenSettings, "Screen size, graphics and game options");
             }
         }
@@ -296,13 +296,13 @@ namespace A3Launcher
                 // The welcome line appears only when there are neither left links nor a right link
                 // URL.
                 if (_cfg.Links.Count == 0 && _cfg.LinkRight.Item2 == null)
-                    Text_(g, "Welcome to " + _cfg.Title, f, Art.Muted, new RectangleF(36, 41, 600, 32));
+                    DrawText(g, "Welcome to " + _cfg.Title, f, Art.Muted, new RectangleF(36, 41, 600, 32));
                 for (int n = 0; n < _cfg.Links.Count; n++)
                 {
                     var (label, url) = _cfg.Links[n];
                     float w = Measure(g, label, f) + 4;
                     var r = new RectangleF(x, 41, w, 32);
-                    Text_(g, label, f, Over(r) ? Color.White : Art.Ink, r);
+                    DrawText(g, label, f, Over(r) ? Color.White : Art.Ink, r);
                     if (Over(r)) using (var p = new Pen(Art.Gold, _k))
                         { var rr = S(r); g.DrawLine(p, rr.X, rr.Bottom - 6 * _k, rr.Right - 4 * _k, rr.Bottom - 6 * _k); }
                     Add(r, () => Open(url), url);
@@ -323,7 +323,7 @@ namespace A3Launcher
                     var (label, url) = _cfg.LinkRight;
                     float w = Measure(g, label, f) + 4;
                     var r = new RectangleF(962 - w, 41, w, 32);
-                    Text_(g, label, f, Over(r) ? Color.FromArgb(255, 220, 140) : Art.Gold, r);
+                    DrawText(g, label, f, Over(r) ? Color.FromArgb(255, 220, 140) : Art.Gold, r);
                     Add(r, () => Open(url), url);
                 }
             }
@@ -345,7 +345,7 @@ namespace A3Launcher
             using (var date = F(Body, 12.5f))
             {
                 if (items.Count == 0)
-                    Text_(g, _offline ? "Not connected to the update server." : kind == "news" ? "No news yet." : "No events right now.",
+                    DrawText(g, _offline ? "Not connected to the update server." : kind == "news" ? "No news yet." : "No events right now.",
                         f, Art.Muted, new RectangleF(596, y, 360, 30));
                 foreach (var it in items)
                 {
@@ -362,8 +362,8 @@ namespace A3Launcher
                     // A dated item gives up 78 design pixels on the right for the date, and its
                     // title box shrinks by the same amount.
                     float rw = it.Date.Length > 0 ? 78 : 0;
-                    Text_(g, it.Title, f, hov ? Color.White : Art.Ink, new RectangleF(612, y, 350 - rw, 30));
-                    if (rw > 0) Text_(g, it.Date, date, Art.Muted, new RectangleF(962 - rw, y, rw, 30), StringAlignment.Far);
+                    DrawText(g, it.Title, f, hov ? Color.White : Art.Ink, new RectangleF(612, y, 350 - rw, 30));
+                    if (rw > 0) DrawText(g, it.Date, date, Art.Muted, new RectangleF(962 - rw, y, rw, 30), StringAlignment.Far);
                     if (hov)
                         using (var p = new Pen(Color.FromArgb(160, Art.Gold), _k))
                         { var tx = S(new RectangleF(612, y + 25, Math.Min(Measure(g, it.Title, f), 350 - rw), 0)); g.DrawLine(p, tx.X, tx.Y, tx.Right, tx.Y); }
@@ -391,7 +391,7 @@ namespace A3Launcher
                 Color.FromArgb(255, 252, 240), Color.FromArgb(214, 176, 104))) g.FillPath(b, p);
         }
 
-        private void Button_(Graphics g, RectangleF r, string text, Action click, bool enabled)
+        private void DrawButton(Graphics g, RectangleF r, string text, Action click, bool enabled)
         {
             var s = S(r);
             // The pressed look needs the press to have started on this same rectangle and the
@@ -404,7 +404,7 @@ namespace A3Launcher
                 using (var b = new LinearGradientBrush(new PointF(0, s.Y), new PointF(0, s.Bottom), top, bot)) g.FillPath(b, p);
                 using (var pen = new Pen(enabled ? (hov ? Art.Gold : Art.Muted) : Color.FromArgb(70, 68, 64), _k)) g.DrawPath(pen, p);
             }
-            using (var f = F(Art.DisplayBold, 15f)) Text_(g, text, f, enabled ? Art.Ink : Color.FromArgb(116, 112, 104), r, StringAlignment.Center, StringAlignment.Center);
+            using (var f = F(Art.DisplayBold, 15f)) DrawText(g, text, f, enabled ? Art.Ink : Color.FromArgb(116, 112, 104), r, StringAlignment.Center, StringAlignment.Center);
             // A disabled button adds no region, so it cannot be clicked even though it is drawn.
             if (enabled) Add(r, click);
         }
@@ -416,7 +416,7 @@ namespace A3Launcher
                 // A status up to 620 design pixels wide fits on one line; longer text uses a
                 // smaller font in a taller box, where it may wrap at words and end in an ellipsis.
                 if (Measure(g, _status, f) <= 620)
-                    Text_(g, _status, f, _statusBad ? Art.Red : Art.Ink, new RectangleF(30, 581, 630, 26), StringAlignment.Center);
+                    DrawText(g, _status, f, _statusBad ? Art.Red : Art.Ink, new RectangleF(30, 581, 630, 26), StringAlignment.Center);
                 else using (var small = F(Body, 12.5f))
                     using (var sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center, Trimming = StringTrimming.EllipsisWord })
                         using (var b = new SolidBrush(_statusBad ? Art.Red : Art.Ink))
@@ -424,15 +424,15 @@ namespace A3Launcher
             }
             using (var f = F(Body, 14f))
             {
-                Text_(g, "File Progress:", f, Art.Ink, new RectangleF(26, 608, 110, 22), StringAlignment.Far);
-                Text_(g, "Total Progress:", f, Art.Ink, new RectangleF(26, 638, 110, 22), StringAlignment.Far);
+                DrawText(g, "File Progress:", f, Art.Ink, new RectangleF(26, 608, 110, 22), StringAlignment.Far);
+                DrawText(g, "Total Progress:", f, Art.Ink, new RectangleF(26, 638, 110, 22), StringAlignment.Far);
             }
             Bar(g, new RectangleF(146, 613, 504, 12), _file);
             Bar(g, new RectangleF(146, 643, 504, 12), _total);
             // Full Check is enabled only when idle and Cancel only while busy, since both follow
             // _busy.
-            Button_(g, new RectangleF(668, 598, 156, 32), "Full Check", async () => await Run(true), !_busy);
-            Button_(g, new RectangleF(668, 636, 156, 32), "Cancel", () => _cts?.Cancel(), _busy);
+            DrawButton(g, new RectangleF(668, 598, 156, 32), "Full Check", async () => await Run(true), !_busy);
+            DrawButton(g, new RectangleF(668, 636, 156, 32), "Cancel", () => _cts?.Cancel(), _busy);
         }
 
         /// <summary>
@@ -458,10 +458,9 @@ namespace A3Launcher
         {
             using (var f = F(Body, 12.5f))
             {
-                Text_(g, _cfg.Title + " Launcher", f, Art.Muted, new RectangleF(16, 698, 300, 18));
+                DrawText(g, _cfg.Title + " Launcher", f, Art.Muted, new RectangleF(16, 698, 300, 18));
                 // The client version appears only once a manifest has been loaded.
-                var mode = _game.Mode;
-                Text_(g, "Screen: " + mode.Short + "  ·  Launcher 1.8.2" +
+                DrawText(g, "Screen: " + _game.Mode.Short + "  ·  Launcher 1.8.2" +
                     (_manifest != null ? "  ·  Client " + _manifest.Version : ""), f, Art.Muted,
                     new RectangleF(320, 698, 640, 18), StringAlignment.Far);
             }
