@@ -46,7 +46,7 @@ namespace A3Update
 
         // Bytes are latin1 throughout: every byte maps to one char and back,
         // so nothing is lost.
-        private static readonly System.Text.Encoding Bytes = System.Text.Encoding.GetEncoding(28591);
+        private static readonly System.Text.Encoding Latin1 = System.Text.Encoding.GetEncoding(28591);
 
         // Drop the identifying lines; clip to MaxBytes keeping the start.
         public static byte[] Clean(byte[] raw)
@@ -54,15 +54,15 @@ namespace A3Update
             // Splitting on '\n' leaves any '\r' at each line end, so CRLF reports rejoin with
             // their own endings. IsPrivate still matches because it only tests the start of a
             // line.
-            IEnumerable<string> keep = Bytes.GetString(raw).Split('\n').Where(l => !IsPrivate(l));
+            IEnumerable<string> keep = Latin1.GetString(raw).Split('\n').Where(l => !IsPrivate(l));
             string text = string.Join("\n", keep);
-            byte[] b = Bytes.GetBytes(text);
+            byte[] b = Latin1.GetBytes(text);
             if (b.Length <= MaxBytes)
                 return b;
             // Over the limit, the result is exactly MaxBytes long: the first MaxBytes minus the
             // note's length bytes of the cleaned text, then the note. With MaxBytes 65536 the note
             // reads "[cut to 64 KB]".
-            byte[] note = Bytes.GetBytes("\r\n[cut to " + (MaxBytes / 1024) + " KB]\r\n");
+            byte[] note = Latin1.GetBytes("\r\n[cut to " + (MaxBytes / 1024) + " KB]\r\n");
             byte[] cut = new byte[MaxBytes];
             Array.Copy(b, cut, MaxBytes - note.Length);
             Array.Copy(note, 0, cut, MaxBytes - note.Length, note.Length);

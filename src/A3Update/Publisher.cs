@@ -52,7 +52,7 @@ public static class Publisher
         // Each probe ends in NUL, so the name must end there: 'a3hd.dll.bak' does not match. The
         // byte search is case-sensitive.
         var a3hd = Has(exe, "a3hd.dll\0");
-        var cfg = Has(exe, "d3d8.dll\0");
+        var loadsD3d8 = Has(exe, "d3d8.dll\0");
         // An exe naming a3hd.dll never reaches the d3d8.dll checks below. A release without
         // bin\a3hd.dll passes here; only one present but wrong is refused.
         if (a3hd)
@@ -65,7 +65,7 @@ public static class Publisher
             return null;
         }
         // An exe naming neither DLL has no loader rule.
-        if (!cfg) return null;
+        if (!loadsD3d8) return null;
         // Checked in order: D3D8.dll must exist, carry the A3CashList marker and reference
         // bin\dxvk_d3d8.dll. The first failure is the one reported.
         if (d3d8 is null) return "the game exe loads d3d8.dll, but the release has no D3D8.dll beside it (a3hd would never run)";
@@ -102,9 +102,9 @@ public static class Publisher
         // Runs on the bytes the client gets, with setini applied, before anything is written, so a
         // refused release leaves the output folder untouched. Lookups ignore case through Files'
         // comparer.
-        var d3d8 = files.TryGetValue("D3D8.dll", out var rd) ? spec.Bytes("D3D8.dll", rd) : null;
-        var pure = files.TryGetValue("bin/a3hd.dll", out var r2) ? spec.Bytes("bin/a3hd.dll", r2) : null;
-        var loader = GameLoaderProblem(spec.Bytes(spec.Game, files[spec.Game]), d3d8, pure);
+        var d3d8 = files.TryGetValue("D3D8.dll", out var d3d8From) ? spec.Bytes("D3D8.dll", d3d8From) : null;
+        var binA3hd = files.TryGetValue("bin/a3hd.dll", out var binA3hdFrom) ? spec.Bytes("bin/a3hd.dll", binA3hdFrom) : null;
+        var loader = GameLoaderProblem(spec.Bytes(spec.Game, files[spec.Game]), d3d8, binA3hd);
         if (loader is not null) throw new InvalidDataException("release: " + loader);
         Directory.CreateDirectory(Path.Combine(outDir, "client"));
         Manifest? prior = null;
