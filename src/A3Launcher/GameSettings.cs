@@ -337,7 +337,7 @@ namespace A3Launcher
         {
             // EnvironmentVariables takes effect only with UseShellExecute off; the game runs in
             // its own folder.
-            var si = new ProcessStartInfo(exe, "-1917359095")
+            var si = new ProcessStartInfo(exe, GameStart.LaunchWord)
             {
                 WorkingDirectory = _dir,
                 UseShellExecute = false

@@ -152,7 +152,7 @@ namespace A3Launcher
                     : "With Direct3D 9, anti-aliasing and smooth leaves need Vulkan; vsync, texture filtering and the frame limit work.")
                 : (r == "windows" || r == "d3d9")
                     ? "With " + (r == "windows" ? "Windows Direct3D 8" : "Direct3D 9") + " the greyed settings do not apply (they need Vulkan); the frame limit still works."
-                    : LastRenderer.Describe(_s.Last.Item1, _s.Last.Item2);
+                    : LastRenderer.Describe(_s.Last.renderer, _s.Last.windows);
         }
 
         // One click: look at the machine and pick the choices on this page that
@@ -260,7 +260,7 @@ namespace A3Launcher
                 // Caps the scale so that 944 design units take at most 95% of the working area.
                 // For example, a working area 1040 pixels high with k = 1.25 gives 988 / 944,
                 // about 1.047. If the screen lookup throws, the passed k is kept.
-                k = Math.Min(k, area.Height * 0.95f / 944f);
+                k = Math.Min(k, area.Height * 0.95f / DesignH);
             }
             catch { }
             _s = s;
@@ -278,7 +278,7 @@ namespace A3Launcher
             ForeColor = Art.Ink;
             DoubleBuffered = true;
             Font = new Font(SafeFamily("Segoe UI"), 13f * k, GraphicsUnit.Pixel);
-            ClientSize = new Size((int)(520 * k), (int)(944 * k));
+            ClientSize = new Size((int)(DesignW * k), (int)(DesignH * k));
             // The hardware is probed once per dialog. Both the quality and texture recommendations
             // come from it, and BestForPc reuses them.
             Hardware.Info hw = Hardware.Get();

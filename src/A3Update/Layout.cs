@@ -134,9 +134,9 @@ namespace A3Update
                     // Paths match case-insensitively and the first matching entry in TierFiles
                     // wins. For "ultra", an "ultra" entry is looked for before a "high" one. Tier
                     // entries whose path is not among Files are never used.
-                    replaced = TierFiles.Where(x => x.Item1 == t
-                                   && string.Equals(x.Item2.Path, release.Path, StringComparison.OrdinalIgnoreCase))
-                                        .Select(x => x.Item2).FirstOrDefault();
+                    replaced = TierFiles.Where(x => x.tier == t
+                                   && string.Equals(x.file.Path, release.Path, StringComparison.OrdinalIgnoreCase))
+                                        .Select(x => x.file).FirstOrDefault();
                     if (replaced != null) break;
                 }
                 m.Files.Add(replaced ?? release);
@@ -167,13 +167,13 @@ namespace A3Update
                  .Append(f.Size.ToString(CultureInfo.InvariantCulture)).Append(' ')
                  .Append(f.PackedSize.ToString(CultureInfo.InvariantCulture)).Append(' ')
                  .Append(f.Path).Append('\n');
-            foreach (var t in TierFiles.OrderBy(x => x.Item1, StringComparer.Ordinal)
-                                       .ThenBy(x => x.Item2.Path, StringComparer.OrdinalIgnoreCase))
-                b.Append("tier ").Append(t.Item1).Append(' ')
-                 .Append(t.Item2.Sha256).Append(' ')
-                 .Append(t.Item2.Size.ToString(CultureInfo.InvariantCulture)).Append(' ')
-                 .Append(t.Item2.PackedSize.ToString(CultureInfo.InvariantCulture)).Append(' ')
-                 .Append(t.Item2.Path).Append('\n');
+            foreach (var t in TierFiles.OrderBy(x => x.tier, StringComparer.Ordinal)
+                                       .ThenBy(x => x.file.Path, StringComparer.OrdinalIgnoreCase))
+                b.Append("tier ").Append(t.tier).Append(' ')
+                 .Append(t.file.Sha256).Append(' ')
+                 .Append(t.file.Size.ToString(CultureInfo.InvariantCulture)).Append(' ')
+                 .Append(t.file.PackedSize.ToString(CultureInfo.InvariantCulture)).Append(' ')
+                 .Append(t.file.Path).Append('\n');
             return b.ToString();
         }
 

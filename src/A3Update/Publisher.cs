@@ -113,7 +113,7 @@ public static class Publisher
         if (File.Exists(priorPath)) prior = Manifest.Parse(File.ReadAllText(priorPath, Encoding.UTF8));
         if (string.IsNullOrEmpty(version)) version = NextVersion(outDir);
         // A published version folder is never overwritten.
-        if (Directory.Exists(Path.Combine(outDir, "_versions", version))) throw new InvalidOperationException("release " + version + " exists already");
+        if (Directory.Exists(Path.Combine(outDir, Layout.Versions, version))) throw new InvalidOperationException("release " + version + " exists already");
         // News falls back to the previous manifest's, then to empty.
         var m = new Manifest { Version = version, Game = spec.Game, News = news ?? prior?.News ?? "" };
         m.IniSets.AddRange(spec.SetIni);
@@ -191,7 +191,7 @@ public static class Publisher
         var sig = Signing.Sign(bytes, privateKey);
         if (!Signing.Verify(bytes, sig, Signing.PublicOf(privateKey))) throw new InvalidOperationException("signature check failed");
 
-        var verDir = Path.Combine(outDir, "_versions", version);
+        var verDir = Path.Combine(outDir, Layout.Versions, version);
         Directory.CreateDirectory(verDir);
         // The version copy is written first; Rollback later restores from it.
         File.WriteAllBytes(Path.Combine(verDir, "manifest.txt"), bytes);
@@ -203,7 +203,7 @@ public static class Publisher
         Replace(priorPath + ".sig.tmp", Path.Combine(outDir, "client", "manifest.sig"));
 
         // Sizes are bytes / 1048576, e.g. 5242880 new packed bytes log as 5.0 MB.
-        File.AppendAllText(Path.Combine(outDir, "_releases.log"), $"{DateTime.Now:yyyy-MM-dd HH:mm}\t{version}\t{result.Files} files\t{result.NewObjects} new objects ({result.NewPacked / 1048576.0:0.0} MB to upload)\n");
+        File.AppendAllText(Path.Combine(outDir, Layout.Log), $"{DateTime.Now:yyyy-MM-dd HH:mm}\t{version}\t{result.Files} files\t{result.NewObjects} new objects ({result.NewPacked / 1048576.0:0.0} MB to upload)\n");
         log?.Invoke($"release {version}: {result.Files} files ({result.Bytes / 1048576.0:0.0} MB), {result.NewObjects} new objects ({result.NewPacked / 1048576.0:0.0} MB packed), {m.Delete.Count} files retired" + (result.TierFiles > 0 ? $", {result.TierFiles} texture-tier files ({string.Join(", ", m.TierFiles.GroupBy(x => x.tier).Select(g => g.Key + " " + g.Count()))})" : ""));
         return result;
     }
@@ -212,7 +212,7 @@ public static class Publisher
     public static void Rollback(string outDir, string version)
     {
         // A version counts as existing when its manifest.txt is there.
-        var vd = Path.Combine(outDir, "_versions", version);
+        var vd = Path.Combine(outDir, Layout.Versions, version);
         if (!File.Exists(Path.Combine(vd, "manifest.txt"))) throw new FileNotFoundException("no such release: " + version);
         var m = Manifest.Parse(File.ReadAllText(Path.Combine(vd, "manifest.txt"), Encoding.UTF8));
         // refuse before touching anything: the manifest must not name a file its objects are gone for
@@ -222,7 +222,7 @@ public static class Publisher
         // is therefore this rolled-back manifest.
         File.Copy(Path.Combine(vd, "manifest.txt"), Path.Combine(outDir, "client", "manifest.txt"), true);
         File.Copy(Path.Combine(vd, "manifest.sig"), Path.Combine(outDir, "client", "manifest.sig"), true);
-        File.AppendAllText(Path.Combine(outDir, "_releases.log"), $"{DateTime.Now:yyyy-MM-dd HH:mm}\t{version}\trolled back to\n");
+        File.AppendAllText(Path.Combine(outDir, Layout.Log), $"{DateTime.Now:yyyy-MM-dd HH:mm}\t{version}\trolled back to\n");
     }
 
     /// <summary>Check a public tree: the signature, that every object the manifest names is there and, when deep, that it unpacks to its sha256. Returns the problems (empty = consistent).</summary>
@@ -256,7 +256,7 @@ public static class Publisher
         // Versions are the local date as yyyy.MM.dd plus a counter. With day.1 and day.3 present
         // the next is day.4, and folders whose suffix isn't a number are ignored.
         var day = DateTime.Now.ToString("yyyy.MM.dd", System.Globalization.CultureInfo.InvariantCulture);
-        var vdir = Path.Combine(outDir, "_versions");
+        var vdir = Path.Combine(outDir, Layout.Versions);
         int n = 1;
         if (Directory.Exists(vdir))
             foreach (var x in Directory.GetDirectories(vdir).Select(Path.GetFileName).Where(x => x!.StartsWith(day + ".")))
@@ -272,8 +272,8 @@ public static class Publisher
         var bytes = File.ReadAllBytes(newsFile);
         var n = News.Parse(Encoding.UTF8.GetString(bytes));
         Directory.CreateDirectory(Path.Combine(outDir, "client"));
-        File.WriteAllBytes(Path.Combine(outDir, "client/news.txt"), bytes);
-        File.WriteAllText(Path.Combine(outDir, "client/news.sig"), Signing.Sign(bytes, privateKey));
+        File.WriteAllBytes(Path.Combine(outDir, Layout.News), bytes);
+        File.WriteAllText(Path.Combine(outDir, Layout.NewsSig), Signing.Sign(bytes, privateKey));
         return n;
     }
 
