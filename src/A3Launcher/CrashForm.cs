@@ -5,7 +5,6 @@
  * each button to set Choice and DialogResult. OnPaint draws the background, title band, frame,
  * heading and message, and the child controls sit on top.
  */
-using A3Update;
 using System;
 using System.Diagnostics;
 using System.Drawing;

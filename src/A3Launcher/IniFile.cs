@@ -10,8 +10,6 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using A3Update;
-using System.Drawing.Drawing2D;
-using System.Windows.Forms;
 
 namespace A3Launcher
 {

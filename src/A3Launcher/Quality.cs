@@ -3,7 +3,6 @@
  * value it sets but water; Matches and ApplyTo add water, so a drifted layer can be rewritten
  * without touching water. The custom entry sets nothing and matches nothing.
  */
-using A3Update;
 
 namespace A3Launcher
 {

@@ -1,5 +1,5 @@
 /*
- * The publish tool: one typed command a job, each a call into ReleaseSpec, Publisher or Signing.
+ * The publish tool: one command for each task, each a call into ReleaseSpec, Publisher or Signing.
  * A refused input prints its message and exits 1; no arguments or an unknown command print the
  * usage.
  */

@@ -4,7 +4,6 @@
  * missing file as FileNotFoundException. HttpSource sends the access key in the X-A3-Key header
  * and also asks the server whether a key is accepted.
  */
-using System;
 using System.IO;
 using System.Net;
 using System.Net.Http;
